@@ -1,0 +1,45 @@
+// Stand-in for WMI (System.Management), compiled into the program when it is not built on
+// Windows: Mono's System.Management throws NotImplementedException. It answers the program's one
+// query, "Select Name from Win32_PnpEntity", with one device for each serial port that
+// SerialPort.GetPortNames finds, named the way Windows names a serial device.
+using System.Collections.Generic;
+using System.IO.Ports;
+
+namespace System.Management
+{
+    class ManagementObject
+    {
+        readonly string _name;
+
+        public ManagementObject(string name)
+        {
+            _name = name;
+        }
+
+        public object GetPropertyValue(string propertyName)
+        {
+            return propertyName == "Name" ? _name : null;
+        }
+    }
+
+    class ManagementObjectSearcher
+    {
+        public ManagementObjectSearcher(string query)
+        {
+        }
+
+        public List<ManagementObject> Get()
+        {
+            List<ManagementObject> found = new List<ManagementObject>();
+
+            foreach (string port in SerialPort.GetPortNames())
+                found.Add(new ManagementObject("Communications Port (COM " + port + ")"));
+
+            return found;
+        }
+
+        public void Dispose()
+        {
+        }
+    }
+}
