@@ -1031,12 +1031,10 @@ namespace DorbeDex
                 {
                     bool done = false, w_OK = false, w_NACK = false, w_RESPONSE = false, w_ERROR = false;
 
-                    // These checks use the raw, non-interpolated, case-sensitive word, while the
-                    // condition above uses the interpolated upper-cased text.
-                    if (srcarry1[1].Contains("OK")) w_OK = true;
-                    if (srcarry1[1].Contains("NACK")) w_NACK = true;
-                    if (srcarry1[1].Contains("RESPONSE")) w_RESPONSE = true;
-                    if (srcarry1[1].Contains("ERROR")) w_ERROR = true;
+                    if (lookingForResponse.Contains("OK")) w_OK = true;
+                    if (lookingForResponse.Contains("NACK")) w_NACK = true;
+                    if (lookingForResponse.Contains("RESPONSE")) w_RESPONSE = true;
+                    if (lookingForResponse.Contains("ERROR")) w_ERROR = true;
 
                     if (srcarry1.Length > 2)
                     {
@@ -1080,7 +1078,7 @@ namespace DorbeDex
                     // A $WAIT word that names no reply type is read as a delay in ms; a word that
                     // is not a number is silently ignored.
                     int sleepTime = 0;
-                    if (Int32.TryParse(srcarry1[1], out sleepTime))
+                    if (Int32.TryParse(lookingForResponse, out sleepTime))
                     {
                         SleepWithEvents(sleepTime);
                     }
@@ -1420,9 +1418,7 @@ namespace DorbeDex
 
                 if (!string.IsNullOrEmpty(err))
                 {
-                    // This message counts lines from zero, while the label errors above count from
-                    // one.
-                    ReportError("Error at line " + scriptline.ToString() + " :" + err);
+                    ReportError("Error at line " + (scriptline + 1).ToString() + " :" + err);
                     ReportError("\"" + inputline + "\"\r\n");
                     isValid = false;
                 }
@@ -1546,10 +1542,8 @@ namespace DorbeDex
                             }
                             else if (result.cmdType == CommsHelper.CommandResult.CommandType.Jump)
                             {
-                                // Label lookup here is case-sensitive, unlike the case-insensitive
-                                // check in ParseScript; a target that differs only in case passes
-                                // parsing but is ignored here, and execution just continues.
-                                var script = _scriptLabels.Where(a => a.label.Equals((result as SpecialCommandResult).jumpTarget));
+                                // Label lookup ignores case, as the check in ParseScript does.
+                                var script = _scriptLabels.Where(a => a.label.Equals((result as SpecialCommandResult).jumpTarget, StringComparison.CurrentCultureIgnoreCase));
                                 var script2 = script.FirstOrDefault();
 
                                 if (script2 != null)
@@ -1579,7 +1573,7 @@ namespace DorbeDex
                                     if ((result.cmdType == CommandResult.CommandType.Fail && storedJumpCommand.cmdType == CommandResult.CommandType.JumpError) ||
                                         (result.cmdType == CommandResult.CommandType.Success && storedJumpCommand.cmdType == CommandResult.CommandType.JumpSuccess))
                                     {
-                                        var script = _scriptLabels.Where(a => a.label.Equals((storedJumpCommand.jumpTarget)));
+                                        var script = _scriptLabels.Where(a => a.label.Equals((storedJumpCommand.jumpTarget), StringComparison.CurrentCultureIgnoreCase));
                                         var script2 = script.FirstOrDefault();
 
                                         if (script2 != null)
