@@ -72,7 +72,6 @@ namespace DorbeDex
         /// </summary>
         public void XmodemTransmit(byte[] src, int srcsz, bool use1k)
         {
-            bool crc = false;
             int c = -1;
 
             #region Wait for the receiver's start byte
@@ -86,7 +85,7 @@ namespace DorbeDex
                 if (c == CAN)
                     throw new Exception("XMODEM: cancelled by the receiver.");
             }
-            crc = (c == 'C');
+            bool crc = (c == 'C');
             #endregion
 
             int blockSize = (use1k && crc) ? 1024 : 128;
