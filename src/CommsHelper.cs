@@ -704,7 +704,7 @@ namespace DorbeDex
 
             #region $MATCH
 
-            else if (var.Equals("$MATCH"))
+            else if (var.Equals("$MATCH", StringComparison.CurrentCultureIgnoreCase))
             {
                 int thispos = inputline.IndexOf(' ');
                 string matchllowedUnparsedRegex = inputline.Substring(thispos).TrimStart(' ');
@@ -799,7 +799,7 @@ namespace DorbeDex
             #endregion
 
             #region $JMPONERROR
-            else if (var.Equals("$JMPONERROR"))
+            else if (var.Equals("$JMPONERROR", StringComparison.CurrentCultureIgnoreCase))
             {
                 sRetVal.cmdType = CommsHelper.CommandResult.CommandType.JumpError;
                 sRetVal.jumpTarget = Vars.Interpolate(srcarry1[1].Trim());
@@ -807,7 +807,7 @@ namespace DorbeDex
             #endregion
 
             #region $JMPONSUCCESS
-            else if (var.Equals("$JMPONSUCCESS"))
+            else if (var.Equals("$JMPONSUCCESS", StringComparison.CurrentCultureIgnoreCase))
             {
                 sRetVal.cmdType = CommsHelper.CommandResult.CommandType.JumpSuccess;
                 sRetVal.jumpTarget = Vars.Interpolate(srcarry1[1].Trim());
@@ -1264,9 +1264,16 @@ namespace DorbeDex
                 {
                     // Only the first word after the command is taken as the label, after
                     // interpolation with the parse-time values.
-                    var labels = _scriptLabels.Where(a => a.label.Equals(tmpVars.Interpolate(parts[1].Trim()), StringComparison.CurrentCultureIgnoreCase));
-                    if (labels.Count() < 1)
-                        err = "Label not found: " + parts[1].Trim();
+                    if (parts.Length < 2)
+                    {
+                        err = "Syntax is " + var.ToUpper() + " label";
+                    }
+                    else
+                    {
+                        var labels = _scriptLabels.Where(a => a.label.Equals(tmpVars.Interpolate(parts[1].Trim()), StringComparison.CurrentCultureIgnoreCase));
+                        if (labels.Count() < 1)
+                            err = "Label not found: " + parts[1].Trim();
+                    }
                 }
                 #endregion
 

@@ -72,7 +72,8 @@ namespace DorbeDex.Tests
             using (var device = new Device("modem.sh"))
             using (var terminal = new Terminal(device))
             {
-                string output = terminal.Run("AT", "$WAIT ok 2000", "$JMP Done", "$PRINT skipped", ":done", "$PRINT landed");
+                string output = terminal.Run("AT", "$JMPONSUCCESS Next", "$WAIT ok 2000", "$PRINT skipped", ":next",
+                    "$JMP Done", "$PRINT skipped", ":done", "$PRINT landed");
 
                 Assert.Contains("landed", output);
                 Assert.DoesNotContain("skipped", output);
