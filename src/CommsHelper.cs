@@ -510,6 +510,7 @@ namespace DorbeDex
             }
             catch (Exception ex)
             {
+                currentPort = null;
                 throw new Exception(ex.Message);
             }
 
