@@ -582,11 +582,11 @@ namespace DorbeDex
                 if (ports.Contains(portname, ExactComparer.comparer))
                     exists = true;
 
-                if (!exists)
+                // A new port is added to the list and announced only if a device name also
+                // contains the port name.
+                if (!exists && friendlyPortNames.Where(s => s.Contains(portname)).Count() > 0)
                 {
-                    // A new port is always added to the list, but PortAdded is raised only if a
-                    // device name also contains the port name.
-                    if (PortAdded != null && friendlyPortNames.Where(s => s.Contains(portname)).Count() > 0)
+                    if (PortAdded != null)
                         PortAdded(portname);
                     ports.Add(portname);
                 }
