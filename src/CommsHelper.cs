@@ -33,6 +33,7 @@ namespace DorbeDex
         List<Label> _scriptLabels = null;
         VariableList Vars;
         string _lastResponse;
+        static readonly object _lastResponse_Lock = new object();
         public bool PromptForVars = true;
 
         /// <summary>
@@ -430,7 +431,8 @@ namespace DorbeDex
 
             // Appended, not replaced, so $MATCH sees everything received since the last plain
             // command cleared the buffer.
-            _lastResponse += collated;
+            lock (_lastResponse_Lock)
+                _lastResponse += collated;
 
             ReportData(collated);
         }
@@ -1529,7 +1531,8 @@ namespace DorbeDex
                             // The response buffer is cleared only before plain device commands, so
                             // a later $MATCH searches only what arrived after the most recent
                             // command sent to the device.
-                            _lastResponse = "";
+                            lock (_lastResponse_Lock)
+                                _lastResponse = "";
 
                             if (showCommand)
                                 ReportInfo(Vars.Interpolate(inputline) + "\r\n");
