@@ -1008,6 +1008,7 @@ namespace DorbeDex
                             var2 = f.getVariable();
                             Vars.Set(var2.name, var2.value);
                         }
+                        f.Dispose();
                     }
                     else
                         ReportInfo(var2.name + "=" + var2.value + "\r\n");
