@@ -33,7 +33,7 @@ namespace DorbeDex
         List<Label> _scriptLabels = null;
         VariableList Vars;
         string _lastResponse;
-        static readonly object _lastResponse_Lock = new object();
+        readonly object _lastResponse_Lock = new object();
         public bool PromptForVars = true;
 
         /// <summary>
