@@ -530,9 +530,9 @@ namespace DorbeDex
         private List<String> getFriendlyNameList()
         {
             List<String> names = new List<string>();
-            var searcher = new ManagementObjectSearcher("Select Name from Win32_PnpEntity");
-
-            foreach (ManagementObject port in searcher.Get())
+            using (var searcher = new ManagementObjectSearcher("Select Name from Win32_PnpEntity"))
+            using (var ports = searcher.Get())
+            foreach (ManagementObject port in ports)
             {
                 if (port == null)
                     continue;
@@ -547,7 +547,6 @@ namespace DorbeDex
                     names.Add(result);
                 }
             }
-            searcher.Dispose();
 
             return names;
         }

@@ -22,15 +22,22 @@ namespace System.Management
         }
     }
 
-    class ManagementObjectSearcher
+    class ManagementObjectCollection : List<ManagementObject>, IDisposable
+    {
+        public void Dispose()
+        {
+        }
+    }
+
+    class ManagementObjectSearcher : IDisposable
     {
         public ManagementObjectSearcher(string query)
         {
         }
 
-        public List<ManagementObject> Get()
+        public ManagementObjectCollection Get()
         {
-            List<ManagementObject> found = new List<ManagementObject>();
+            ManagementObjectCollection found = new ManagementObjectCollection();
 
             foreach (string port in SerialPort.GetPortNames())
                 found.Add(new ManagementObject("Communications Port (COM " + port + ")"));
