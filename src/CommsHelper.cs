@@ -533,6 +533,7 @@ namespace DorbeDex
             using (var searcher = new ManagementObjectSearcher("Select Name from Win32_PnpEntity"))
             using (var ports = searcher.Get())
             foreach (ManagementObject port in ports)
+            using (port)
             {
                 if (port == null)
                     continue;

@@ -7,7 +7,7 @@ using System.IO.Ports;
 
 namespace System.Management
 {
-    class ManagementObject
+    class ManagementObject : IDisposable
     {
         readonly string _name;
 
@@ -19,6 +19,10 @@ namespace System.Management
         public object GetPropertyValue(string propertyName)
         {
             return propertyName == "Name" ? _name : null;
+        }
+
+        public void Dispose()
+        {
         }
     }
 
