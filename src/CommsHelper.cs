@@ -510,10 +510,10 @@ namespace DorbeDex
                 if (PortConnected != null)
                     PortConnected(portname);
             }
-            catch (Exception ex)
+            catch
             {
                 currentPort = null;
-                throw new Exception(ex.Message);
+                throw;
             }
 
             return true;
